@@ -65,7 +65,7 @@ namespace PRIVORA
 				if (SshRsa == "" || SshRsa == null) options.GiveUpSecurityAndAcceptAnySshHostKey = true;
 				else options.SshHostKeyFingerprint = SshRsa;
 
-				if (ProxyType != 0) options.AddRawSettings("FtpProxyLogonType",ProxyType.ToString());
+				if (ProxyType != 0) options.AddRawSettings("ProxyMethod",ProxyType.ToString());
 				if (!string.IsNullOrEmpty(ProxyAddress)) options.AddRawSettings("ProxyHost",ProxyAddress);
 				if (!string.IsNullOrEmpty(ProxyUser)) options.AddRawSettings("ProxyUsername", ProxyUser);
 				if (!string.IsNullOrEmpty(ProxyPassword)) options.AddRawSettings("ProxyPassword", ProxyPassword);

@@ -98,6 +98,17 @@ namespace Tests
 		}
 
 		[Fact]
+		public void SetProxyRoutesTheConnectionThroughTheProxy()
+		{
+			var sftp = Connect();
+			sftp.SetProxy(2, "127.0.0.1", null, null, 1);
+			Assert.Equal("", sftp.List(Home, "*"));
+			Assert.NotEqual("", sftp.GetErrorMessage());
+			sftp.SetProxy();
+			Assert.NotEqual("", sftp.List(Home, "*"));
+		}
+
+		[Fact]
 		public void WrongPasswordFails()
 		{
 			var sftp = Connect("wrong");

@@ -2,6 +2,7 @@
 // that src/PRIVORA.cs calls, each handing the SFTP work to SSH.NET's SftpClient.
 using System;
 using System.Collections.Generic;
+using System.Collections.Specialized;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
@@ -25,7 +26,7 @@ namespace WinSCP
 
 	public class SessionOptions
 	{
-		internal readonly Dictionary<string, string> RawSettings = new Dictionary<string, string>();
+		internal readonly NameValueCollection RawSettings = new NameValueCollection();
 
 		public Protocol Protocol { get; set; }
 		public string HostName { get; set; }
@@ -74,7 +75,9 @@ namespace WinSCP
 			if (options.Password != null) methods.Add(new PasswordAuthenticationMethod(options.UserName, options.Password));
 			if (!string.IsNullOrEmpty(options.SshPrivateKeyPath))
 				methods.Add(new PrivateKeyAuthenticationMethod(options.UserName, new PrivateKeyFile(options.SshPrivateKeyPath, options.PrivateKeyPassphrase)));
-			var connection = new ConnectionInfo(options.HostName, options.PortNumber, options.UserName, methods.ToArray());
+			var raw = options.RawSettings;
+			var connection = new ConnectionInfo(options.HostName, options.PortNumber, options.UserName, (ProxyTypes)Convert.ToInt32(raw["ProxyMethod"]),
+				raw["ProxyHost"], Convert.ToInt32(raw["ProxyPort"]), raw["ProxyUsername"], raw["ProxyPassword"], methods.ToArray());
 			connection.Timeout = TimeSpan.FromMilliseconds(options.TimeoutInMilliseconds);
 			client = new SftpClient(connection);
 			var fingerprint = (options.SshHostKeyFingerprint ?? "").Split(' ').Last().TrimEnd('=');
