@@ -37,10 +37,11 @@ namespace Tests
 		public void GetBringsBackTheSameBytes()
 		{
 			var sftp = Connect();
-			Assert.True(sftp.Put(LocalFile("get.txt", "get \u00e9\n"), Home + "get.txt"), sftp.GetErrorMessage());
+			var sent = LocalFile("get.txt", "get \u00e9\n");
+			Assert.True(sftp.Put(sent, Home + "get.txt"), sftp.GetErrorMessage());
 			var local = Path.Combine(Path.GetTempPath(), "got.txt");
 			Assert.True(sftp.Get(Home + "get.txt", local), sftp.GetErrorMessage());
-			Assert.Equal(File.ReadAllBytes(Path.Combine(Path.GetTempPath(), "get.txt")), File.ReadAllBytes(local));
+			Assert.Equal(File.ReadAllBytes(sent), File.ReadAllBytes(local));
 		}
 
 		[Fact]
