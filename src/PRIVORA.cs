@@ -62,8 +62,7 @@ namespace PRIVORA
 					if (PrivateKeyPassphrase != "") options.PrivateKeyPassphrase = PrivateKeyPassphrase;
 				}
 
-				if (SshRsa == "" || SshRsa == null) options.GiveUpSecurityAndAcceptAnySshHostKey = true;
-				else options.SshHostKeyFingerprint = SshRsa;
+				options.SshHostKeyFingerprint = SshRsa;
 
 				if (ProxyType != 0) options.AddRawSettings("ProxyMethod",ProxyType.ToString());
 				if (!string.IsNullOrEmpty(ProxyAddress)) options.AddRawSettings("ProxyHost",ProxyAddress);
@@ -182,7 +181,7 @@ namespace PRIVORA
 				{
 					foreach (var p in pattern)
 					{
-						var remoteList = session.EnumerateRemoteFiles(RemotePath.EscapeFileMask(remotePath), p, EnumerationOptions.None).ToList();
+						var remoteList = session.EnumerateRemoteFiles(remotePath, p, EnumerationOptions.None).ToList();
 						foreach (var f in remoteList)
 						{
 							if (!result.Contains(f.FullName)) result.Add(f.FullName);
@@ -205,7 +204,7 @@ namespace PRIVORA
 				ErrorMessage = "";
 				using (var session = GetSession)
 				{
-					session.RemoveFiles(RemotePath.EscapeFileMask(remotePath));
+					session.RemoveFiles(RemotePath.EscapeFileMask(remotePath)).Check();
 				}
 				return true;
 			}
@@ -223,7 +222,7 @@ namespace PRIVORA
 				ErrorMessage = "";
 				using (var session = GetSession)
 				{
-					session.MoveFile(RemotePath.EscapeFileMask(oldRemotePath), RemotePath.EscapeFileMask(newRemotePath));
+					session.MoveFile(RemotePath.EscapeFileMask(oldRemotePath), newRemotePath);
 				}
 				return true;
 			}

@@ -70,6 +70,7 @@ namespace Tests
 			sftp.Put(LocalFile("delete.txt", "delete"), Home + "delete.txt");
 			Assert.True(sftp.Delete(Home + "delete.txt"), sftp.GetErrorMessage());
 			Assert.Equal("", sftp.List(Home, "delete.txt"));
+			Assert.False(sftp.Delete(Home + "delete.txt"));
 		}
 
 		[Fact]
@@ -86,6 +87,7 @@ namespace Tests
 			var sftp = Connect(fingerprint: "ssh-ed25519 255 AAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAA");
 			Assert.False(sftp.Put(LocalFile("fingerprint.txt", "no"), Home + "fingerprint.txt"));
 			Assert.NotEqual("", sftp.GetErrorMessage());
+			Assert.Equal("", Connect(fingerprint: "").List(Home, "*"));
 		}
 
 		[Fact]

@@ -36,7 +36,6 @@ namespace WinSCP
 		public string SshPrivateKeyPath { get; set; }
 		public string PrivateKeyPassphrase { get; set; }
 		public string SshHostKeyFingerprint { get; set; }
-		public bool GiveUpSecurityAndAcceptAnySshHostKey { get; set; }
 		public int TimeoutInMilliseconds { get; set; } = 15000;
 
 		public void AddRawSettings(string setting, string value)
@@ -81,7 +80,7 @@ namespace WinSCP
 			connection.Timeout = TimeSpan.FromMilliseconds(options.TimeoutInMilliseconds);
 			client = new SftpClient(connection);
 			var fingerprint = (options.SshHostKeyFingerprint ?? "").Split(' ').Last().TrimEnd('=');
-			client.HostKeyReceived += (sender, e) => e.CanTrust = options.GiveUpSecurityAndAcceptAnySshHostKey || e.FingerPrintSHA256 == fingerprint;
+			client.HostKeyReceived += (sender, e) => e.CanTrust = e.FingerPrintSHA256 == fingerprint;
 			client.Connect();
 		}
 
