@@ -106,7 +106,6 @@ namespace PRIVORA
 		{
 			UserName = "";
 			Password = "";
-			UserName = "";
 			PrivateKeyPath = "";
 			PrivateKeyPassphrase = "";
 		}
