@@ -180,8 +180,7 @@ namespace PRIVORA
 				{
 					foreach (var p in pattern)
 					{
-						var remoteList = session.EnumerateRemoteFiles(remotePath, p, EnumerationOptions.None).ToList();
-						foreach (var f in remoteList)
+						foreach (var f in session.EnumerateRemoteFiles(remotePath, p, EnumerationOptions.None))
 						{
 							if (!result.Contains(f.FullName)) result.Add(f.FullName);
 						}
